@@ -176,8 +176,8 @@ namespace MailMiner
 			}
 
 			StringBuilder sb = new StringBuilder();
-			// Extensions are compared by exact parameter value against the stored column, while
-			// the node text is lower-cased.
+			// Extensions are compared by exact parameter value against the stored column; both
+			// the node text and the stored extension are lower-cased.
 			sb.Append( "SELECT MAILS.MAILID FROM MAILS LEFT JOIN ATTACH ON MAILS.MAILID = " );
 			sb.Append( "ATTACH.MAILID WHERE (" );
 			for ( int i = 0; i < extConds.Count; i++ )

@@ -232,11 +232,11 @@ namespace MailMiner
 				regCommand.Transaction	= transaction;
 
 				// New MAILIDs continue after the largest one left. With an empty table, max
-				// returns NULL and the cast fails. Example: a max of 41 makes the next id 42.
+				// returns NULL and they start at 0. Example: a max of 41 makes the next id 42.
 				readCommand.CommandText = "select max(MAILID) from MAILBODY";
 				dr = readCommand.ExecuteReader();
 				while( dr.Read() ){
-					idx = 1 + (long)dr[0] ;
+					if( dr[0] != DBNull.Value )	idx = 1 + (long)dr[0] ;
 				}
 				dr.Close();
 

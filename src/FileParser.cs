@@ -99,7 +99,7 @@ namespace MailMiner
 				ArrayList adrBccN = new ArrayList();
 				DateTime dt = new DateTime();
 				ArrayList attach = new ArrayList();
-				string fname = sourceFile.Substring(0,sourceFile.LastIndexOf('\\'));
+				string fname = sourceFile.Substring(0,sourceFile.LastIndexOf(Path.DirectorySeparatorChar));
 				string title = "";
 				string body = "";
 				bool flag_secret =  false ;
@@ -211,9 +211,8 @@ namespace MailMiner
 						regex = new Regex("p:([0-9A-F][0-9A-F])");
 						match = regex.Match( str );
 						if( match.Success ){
-							// The two characters are matched as hex, but int.Parse reads them as
-							// decimal, so a value with A-F throws and the whole message is lost.
-							flag_tanbun_kiso		= int.Parse( match.Groups[1].Value );
+							// The two characters are hex digits.
+							flag_tanbun_kiso		= int.Parse( match.Groups[1].Value , System.Globalization.NumberStyles.HexNumber );
 						}
 					}
 				}

@@ -224,16 +224,16 @@ namespace MailMiner
 		/// </summary>
 		private void GetProviderFolder(TreeNode node, IList list)
 		{
-			// Drops the leading root-node text of FullPath, leaving the path below it. A node
-			// counts as a provider when what remains after removing the data directory contains no
-			// backslash.
+			// Drops the leading root-node text of FullPath, leaving the path below it as a file
+			// system path. A node counts as a provider when what remains after removing the data
+			// directory contains no separator.
 			string str = node.FullPath;
-			str = str.Remove(0, str.IndexOf("\\") + 1);
+			str = Path.Combine(Path.GetPathRoot(Util.GetDataDirectory()), str.Remove(0, str.IndexOf("\\") + 1).Replace('\\', Path.DirectorySeparatorChar));
 	
 			if (str.IndexOf(Util.GetDataDirectory()) != -1)
 			{
 				str = str.Replace(Util.GetDataDirectory(), "");
-				if (str.Length > 0 && str.IndexOf('\\') == -1)
+				if (str.Length > 0 && str.IndexOf(Path.DirectorySeparatorChar) == -1)
 					list.Add(node);
 			}
 
@@ -420,14 +420,14 @@ namespace MailMiner
 			// user folders appear beside provider folders. Other paths come back unchanged.
 			retVal = retVal.Replace(Util.GetDataDirectory(), "");
 
-			int separator = retVal.IndexOf("\\");
+			int separator = retVal.IndexOf(Path.DirectorySeparatorChar);
 			string platform = retVal.Substring(0, separator + 1);
 
 			retVal = retVal.Replace(platform, "");
 
 			if (retVal.StartsWith("User"))
 			{
-				retVal = Util.GetDataDirectory() + platform + retVal.Replace("User\\", "");
+				retVal = Util.GetDataDirectory() + platform + retVal.Replace("User" + Path.DirectorySeparatorChar, "");
 			}
 			else
 			{
@@ -449,7 +449,7 @@ namespace MailMiner
 			// 画面に凸凹を表示させないようにするためにこの処理を行っています。
 			string originalPath = RemoveUserDirectory(dir);
 
-			string[] split = originalPath.Split('\\');
+			string[] split = originalPath.Split(Path.DirectorySeparatorChar);
 			ArrayList list = new ArrayList();
 			foreach(string d in split)
 			{
@@ -552,7 +552,7 @@ namespace MailMiner
 		private IList GetFolderOrder(string path)
 		{
 			// subdir.bin holds one child folder name per line, read as code page 932.
-			string binPath = path + "\\subdir.bin";
+			string binPath = path + Path.DirectorySeparatorChar + "subdir.bin";
 			
 			if (!File.Exists(binPath))
 				return null;

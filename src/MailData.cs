@@ -217,12 +217,13 @@ namespace MailMiner
 					str = str.Substring(p + 1);
 				}
 				string ext = str;
-				// Extension is the text after the last dot: "a.tar.gz" gives "gz". A name with no
-				// dot gives the whole name as its extension.
+				// Extension is the text after the last dot, in lower case: "a.tar.GZ" gives "gz". A
+				// name with no dot gives the whole name as its extension.
 				p = ext.LastIndexOf('.');
 				if (p != -1) {
 					ext = ext.Substring(p + 1);
 				}
+				ext = ext.ToLower();
 
 				string sql = @"INSERT INTO ATTACH (MAILID, ID, ATTACH, FILENAME, EXTENSION) values (@MAILID, @ID, @ATTACH, @FILENAME, @EXTENSION)";
 				command.CommandText = sql;

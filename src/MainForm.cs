@@ -120,21 +120,21 @@ namespace MailMiner
 			this.Controls.Add(toolBar1);
 
 			string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)
-				+ @"\bravovia\MailScouterForTK\mailmine.db";
+				+ Util.APP_HOME + Util.MDB_FILENAME;
 			
 			// On first run, a template database beside the executable is copied in, and File.Copy
 			// throws if that template is missing. The copy is made before the prompt, so declining
 			// the import still stops the prompt from appearing at the next start.
 			if(!File.Exists(path)){
 				string dir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)
-					+ @"\bravovia\MailScouterForTK\";
+					+ Util.APP_HOME;
 				if(!Directory.Exists(dir))
 				{
 					Directory.CreateDirectory(dir);
 				}
 
 				string commondir = Application.ExecutablePath;
-				string commonpath = commondir.Substring(0, commondir.LastIndexOf('\\')) + @"\mailmine.db";
+				string commonpath = Path.Combine(Path.GetDirectoryName(commondir), Util.MDB_FILENAME);
 				File.Copy(commonpath, path);
 
 				DialogResult result = MessageBox.Show("メールデータベースが存在しません。\r\n" +
@@ -185,7 +185,7 @@ namespace MailMiner
 			try
 			{
 				string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)
-					+ @"\bravovia\MailScouterForTK\properties.xml";
+					+ Util.APP_HOME + "properties.xml";
 				if(!File.Exists(path)) {
 					return;
 				}
@@ -292,7 +292,7 @@ namespace MailMiner
 			try
 			{
 				string dir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)
-					+ @"\bravovia\MailScouterForTK\";
+					+ Util.APP_HOME;
 				if(!Directory.Exists(dir))
 				{
 					Directory.CreateDirectory(dir);

@@ -7,7 +7,7 @@ namespace MailMiner
 	public class Util
 	{
 		public const string APP_NAME = "MailScouter";
-		public const string APP_HOME = @"\k-soft\MailScouterForTK\";
+		public static readonly string APP_HOME = @"\bravovia\MailScouterForTK\".Replace('\\', System.IO.Path.DirectorySeparatorChar);
 		public const string MDB_FILENAME = "mailmine.db";
 
 		private Util()
