@@ -399,10 +399,6 @@ namespace MailMiner
 				dataView.Table.Clear();
 			}
 
-			//カレントセルをクリア。すばらしく冗長・・・
-			DataGridCell cell = new DataGridCell(-1,0);
-			dataGrid_.CurrentCell = cell;
-
 			textBox1.Text = "";
 
 			Control c = tabControl_.TabPages[tabControl_.SelectedIndex];
@@ -504,7 +500,7 @@ namespace MailMiner
 
 			/*選択ができた場合にテーブルにフォーカスを当てる*/
 			{
-				DataGridCell cell2 = new DataGridCell(-1,3);
+				DataGridCell cell2 = new DataGridCell(0,3);
 				dataGrid_.CurrentCell = cell2;
 			}
 		}
