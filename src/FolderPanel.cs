@@ -254,8 +254,8 @@ namespace MailMiner
 			if (node is MyTreeNode)
 			{
 				MyTreeNode mynode = (MyTreeNode)node;
-				// Each entry from subdir.bin is moved to index i in turn, so listed children lead
-				// in file order and unlisted ones follow.
+				// Each entry from subdir.bin is moved to index i in turn (or to the end when fewer
+				// children are left), so listed children lead in file order and unlisted ones follow.
 				IList orderList = (IList)folderOrderTable[mynode.OriginalPath];
 
 				if (orderList != null)
@@ -267,7 +267,7 @@ namespace MailMiner
 						if (child != null)
 						{
 							mynode.Nodes.Remove(child);
-							mynode.Nodes.Insert(i, child);
+							mynode.Nodes.Insert(Math.Min(i, mynode.Nodes.Count), child);
 						}
 					}
 				}

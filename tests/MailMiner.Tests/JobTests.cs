@@ -116,6 +116,7 @@ namespace MailMiner.Tests
 				Assert.Contains("tanaka@example.co.jp", nodes);
 				Assert.Contains("boss@example.co.jp", nodes);
 				Assert.Single(nodes, n => n.Contains("hanako@example.jp"));
+				Assert.Contains("佐藤 花子 <hanako@example.jp>", nodes);
 				Env.Get<TextBox>(panel, "searchText_").Text = "friend";
 				Assert.Equal(new[] { "友人 <friend@example.org>", "友人二 <friend2@example.org>" }, Env.Nodes(panel));
 				Env.Node(panel, "友人二 <friend2@example.org>").Checked = true;
@@ -233,6 +234,36 @@ namespace MailMiner.Tests
 					Thread.Sleep(50);
 				Thread.Sleep(100);
 				Assert.Equal("/vf " + Dir("company/受信/0001.txt") + " " + Env.Execute("SELECT OFFSET FROM MAILS WHERE SUBJECT = '新商品のお知らせ'") + "\n", File.ReadAllText(args));
+			}
+		}
+
+		[Fact]
+		public void Font_TheFontChosenInTheDialogIsAppliedToTheBodyPane()
+		{
+			Env.Reset();
+			using (MainForm form = Env.Form())
+			using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer())
+			{
+				// Answers the modal font dialog as a user would: picks a style and a size and presses OK.
+				timer.Interval = 100;
+				timer.Tick += delegate {
+					foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+					{
+						timer.Stop();
+						List<Control> controls = Env.Controls(dialog);
+						foreach (string item in new[] { "Italic", "14" })
+						{
+							ListBox list = controls.OfType<ListBox>().First(l => l.Items.Cast<object>().Any(i => i.ToString() == item));
+							list.SelectedIndex = list.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == item);
+						}
+						controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
+					}
+				};
+				timer.Start();
+				Env.Call(form, "SetFont_Clicked", null, null);
+				Font font = Env.Get<TextBox>(form, "textBox1").Font;
+				Assert.Equal(14f, font.Size);
+				Assert.True(font.Italic);
 			}
 		}
 

@@ -167,6 +167,18 @@ namespace MailMiner.Tests
 			return null;
 		}
 
+		/// <summary>Every control inside the given one, depth first.</summary>
+		public static List<Control> Controls(Control parent)
+		{
+			List<Control> list = new List<Control>();
+			foreach (Control child in parent.Controls)
+			{
+				list.Add(child);
+				list.AddRange(Controls(child));
+			}
+			return list;
+		}
+
 		/// <summary>The subjects listed in the mail grid, sorted.</summary>
 		public static List<string> Subjects(MainForm form)
 		{
