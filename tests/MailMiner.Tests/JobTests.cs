@@ -47,8 +47,7 @@ namespace MailMiner.Tests
 		[Fact]
 		public void Update_ReimportsChangedFilesDropsDeletedOnesAndAddsNewOnes()
 		{
-			foreach (string dir in Env.Import())
-				Env.Execute("INSERT INTO IMPORTFOLDER (FOLDER) VALUES ('" + dir + "')");
+			Env.Import();
 			File.Delete(Dir("home/送信済み/0001.txt"));
 			string changed = Dir("company/User/プロジェクト/0001.txt");
 			File.WriteAllText(changed, File.ReadAllText(changed, Encoding.GetEncoding(932)).Replace("プロジェクト計画", "計画の変更"), Encoding.GetEncoding(932));
@@ -242,25 +241,17 @@ namespace MailMiner.Tests
 		{
 			Env.Reset();
 			using (MainForm form = Env.Form())
-			using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer())
 			{
 				// Answers the modal font dialog as a user would: picks a style and a size and presses OK.
-				timer.Interval = 100;
-				timer.Tick += delegate {
-					foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+				Env.Answer(dialog => {
+					List<Control> controls = Env.Controls(dialog);
+					foreach (string item in new[] { "Italic", "14" })
 					{
-						timer.Stop();
-						List<Control> controls = Env.Controls(dialog);
-						foreach (string item in new[] { "Italic", "14" })
-						{
-							ListBox list = controls.OfType<ListBox>().First(l => l.Items.Cast<object>().Any(i => i.ToString() == item));
-							list.SelectedIndex = list.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == item);
-						}
-						controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
+						ListBox list = controls.OfType<ListBox>().First(l => l.Items.Cast<object>().Any(i => i.ToString() == item));
+						list.SelectedIndex = list.Items.Cast<object>().ToList().FindIndex(i => i.ToString() == item);
 					}
-				};
-				timer.Start();
-				Env.Call(form, "SetFont_Clicked", null, null);
+					controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
+				}, () => Env.Call(form, "SetFont_Clicked", null, null));
 				Font font = Env.Get<TextBox>(form, "textBox1").Font;
 				Assert.Equal(14f, font.Size);
 				Assert.True(font.Italic);

@@ -58,21 +58,31 @@ namespace MailMiner.Tests
 		}
 
 		/// <summary>
-		/// Imports the folders that the import dialog lists, and any others given, with one importer
-		/// as the dialog's OK does; returns the dialog's folders.
+		/// Imports the folders that the import dialog lists, and any others given, as the dialog's OK
+		/// does, pressing OK on the closing message; returns the dialog's folders.
 		/// </summary>
 		public static string[] Import(params string[] others)
 		{
 			Reset();
 			string[] dirs = new FolderDialog().GetDirectoryArray();
-			IDbConnection conn = Util.GetConnection();
-			conn.Open();
-			IDbCommand command = conn.CreateCommand();
-			DataImporter importer = new DataImporter();
-			foreach (string dir in dirs.Concat(others))
-				importer.ImportNewData(dir, command, null);
-			conn.Close();
+			Answer(dialog => Controls(dialog).OfType<Button>().First(b => b.Text == "OK").PerformClick(),
+				() => new DataImporter().ImportMailData(null, dirs.Concat(others).ToArray()));
 			return dirs;
+		}
+
+		/// <summary>Runs the action and answers each modal dialog that it shows as the given answer does.</summary>
+		public static void Answer(Action<Form> answer, Action action)
+		{
+			using (Timer timer = new Timer())
+			{
+				timer.Interval = 100;
+				timer.Tick += delegate {
+					foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+						answer(dialog);
+				};
+				timer.Start();
+				action();
+			}
 		}
 
 		/// <summary>Index of the grid row with the given subject.</summary>
