@@ -99,7 +99,8 @@ namespace MailMiner
 
 				foreach(DataRow row in ds.Tables[0].Rows)
 				{
-					addrs[cnt++] = row["ADRFROM"].ToString();
+					// Lower-cased as the tree's addresses are.
+					addrs[cnt++] = row["ADRFROM"].ToString().ToLower();
 				}
 				
 				anManager_.ShowAddresses = addrs;

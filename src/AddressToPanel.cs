@@ -188,7 +188,7 @@ namespace MailMiner
 				addresses.Capacity = dataset.Tables[0].Rows.Count;
 				foreach ( DataRow row in dataset.Tables[0].Rows )
 				{
-					string address = row[0].ToString();
+					string address = row[0].ToString().ToLower();
 					addresses.Add( address );
 				}
 
@@ -202,9 +202,9 @@ namespace MailMiner
 				addresses.Capacity += dataset.Tables[0].Rows.Count;
 				foreach ( DataRow row in dataset.Tables[0].Rows )
 				{
-					string address = row[0].ToString();
+					string address = row[0].ToString().ToLower();
 					// Addresses from Cc and Bcc are added only when not already present, keeping
-					// the list free of duplicates. Matching is case-sensitive on the stored form.
+					// the list free of duplicates. Matching is on the lower-cased form.
 					if ( !addresses.Contains( address ) )
 					{
 						addresses.Add( address );
@@ -219,7 +219,7 @@ namespace MailMiner
 				addresses.Capacity += dataset.Tables[0].Rows.Count;
 				foreach ( DataRow row in dataset.Tables[0].Rows )
 				{
-					string address = row[0].ToString();
+					string address = row[0].ToString().ToLower();
 					if ( !addresses.Contains( address ) )
 					{
 						addresses.Add( address );

@@ -54,7 +54,7 @@ namespace MailMiner
 			}
 
 			IDbConnection connection = Util.GetConnection();
-			ArrayList exList = null;
+			ArrayList exList = new ArrayList();
 			try
 			{
 				connection.Open();
@@ -111,7 +111,7 @@ namespace MailMiner
 				connection.Close();
 			}
 
-			// If the query failed before the list was created, exList is still null here.
+			// If the query failed, exList is empty and the tree shows only its root.
 			foreach ( string str in exList )
 			{
 				this.addAddress( rootNode_, str );

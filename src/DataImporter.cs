@@ -103,10 +103,11 @@ namespace MailMiner
 
 		/// <summary>
 		/// All six tables share the same index for one message, so index must be advanced only
-		/// after every store call for it has run.
+		/// after every store call for it has run. A message that failed to parse (null) is skipped.
 		/// </summary>
 		private void RegData(ArrayList mailList , System.Data.IDbCommand	command ){
 			foreach(MailData md in mailList){
+				if( md == null )	continue;
 				md.Store( index , command );
 				md.StoreBody( index	, command );
 				md.StoreAttach( index , command );
@@ -160,9 +161,9 @@ namespace MailMiner
 				String str = "DataImporter.ImportMailData で、次のエラーが発生しました。\r\n" ;
 				str += ex.Message ;
 				System.Windows.Forms.MessageBox.Show(owner,str);
-				// transaction is still null if Open or BeginTransaction throws, and this call then
-				// raises a new exception.
-				transaction.Rollback();
+				// transaction is still null if Open or BeginTransaction throws; then there is
+				// nothing to roll back.
+				if( transaction != null )	transaction.Rollback();
 			}finally{
 				connection.Close();
 			}

@@ -101,8 +101,8 @@ namespace MailMiner
 				return 12;
 			}
 			else {
-				// Unknown month names give 99, which DateTime rejects.
-				return 99;
+				// Unknown month names throw, so Parse logs the date and keeps month 1.
+				throw new FormatException(s);
 			}
 		}
 	}

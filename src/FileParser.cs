@@ -35,13 +35,14 @@ namespace MailMiner
 		public static ArrayList Parse( String f ){
 
 			filename_ = f;
+			StreamReader sr			= null;
 
 			try{
 				ArrayList mailList		= new ArrayList();
 				ArrayList heads			= new ArrayList();
 				ArrayList offList		= new ArrayList();
 
-				StreamReader sr			= new StreamReader( f , Encoding.GetEncoding( 932 ) );
+				sr						= new StreamReader( f , Encoding.GetEncoding( 932 ) );
 
 				ArrayList buf			= null;	
 
@@ -72,6 +73,7 @@ namespace MailMiner
 				}
 				return mailList;
 			}catch( Exception ex ){
+				if( sr != null )	sr.Close();
 				String str = filename_+" 解析中に、 \r\nFileParser.Parse で、次のエラーが発生しました。\r\n" ;
 				str += ex.Message ;
 				System.Windows.Forms.MessageBox.Show(str);
@@ -133,10 +135,10 @@ namespace MailMiner
 				for( int j = 0 ; j < colon_line_list.Count ; j ++ ){
 					String str = (String)colon_line_list[j];
 					if( str.ToLower().StartsWith("message-id") ){
-						// Skips "Message-ID: " (12 characters), so the id keeps any angle
-						// brackets. The test ignores case, but the other headers are matched with
-						// exact case.
-						mid = str.Substring(12);
+						// Skips "Message-ID: " (12 characters, or all of an empty header), so the
+						// id keeps any angle brackets. The test ignores case, but the other
+						// headers are matched with exact case.
+						mid = str.Substring(Math.Min(12, str.Length));
 					}
 					else if( str.StartsWith("In-Reply-To:") ){
 						irt = str.Substring(12).Trim();
@@ -186,8 +188,9 @@ namespace MailMiner
 						attach.Add( str.Substring( 9 ).Trim() );
 					}
 					else if( str.StartsWith("Subject:") ){
-						// Substring(9) skips "Subject: " together with its single space.
-						title = str.Substring(9);
+						// Substring(9) skips "Subject: " together with its single space; an empty
+						// "Subject:" gives an empty title.
+						title = str.Substring(Math.Min(9, str.Length));
 					}
 					else if( str.StartsWith("Priority:") ){
 						PriorityFlag = str.StartsWith("Priority: urgent");

@@ -122,8 +122,9 @@ namespace MailMiner
 				string str = "FolderPanel.OnVisibleChanged で、次のエラーが発生しました。\r\n";
 				str += e.Message;
 				MessageBox.Show(str);
-				// On a query error the tree is left detached and BeginUpdate is never matched by
-				// EndUpdate.
+				// On a query error the empty root is put back and the tree is updated again.
+				treeView1.Nodes.Add(rootNode_);
+				treeView1.EndUpdate();
 				return;
 			}
 			finally
@@ -131,9 +132,9 @@ namespace MailMiner
 				conn.Close();
 			}
 
-			// Added after the query so that the data directory's key cannot collide with a FOLDER
-			// row that has the same path.
-			folderOrderTable.Add(Util.GetDataDirectory(), GetFolderOrder(Util.GetDataDirectory()));
+			// Set after the query; a FOLDER row with the same path has already stored the same order
+			// under that key.
+			folderOrderTable[Util.GetDataDirectory()] = GetFolderOrder(Util.GetDataDirectory());
 
 			foreach(string dir in folders)
 			{
@@ -423,7 +424,7 @@ namespace MailMiner
 			int separator = retVal.IndexOf(Path.DirectorySeparatorChar);
 			string platform = retVal.Substring(0, separator + 1);
 
-			retVal = retVal.Replace(platform, "");
+			retVal = retVal.Substring(separator + 1);
 
 			if (retVal.StartsWith("User"))
 			{

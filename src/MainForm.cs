@@ -175,6 +175,11 @@ namespace MailMiner
 			}
 			SolidBrush drawBrush = new SolidBrush(SystemColors.ControlText);
 			g.DrawString(tabControl.TabPages[e.Index].Text, boldFnt, drawBrush, e.Bounds, sFmt);
+			drawBrush.Dispose();
+			sFmt.Dispose();
+			if(boldFnt != e.Font){
+				boldFnt.Dispose();
+			}
 		}
 
 		/// <summary>
@@ -192,10 +197,9 @@ namespace MailMiner
 			
 				System.Xml.Serialization.XmlSerializer serializer
 					= new System.Xml.Serialization.XmlSerializer(typeof(GeneralSetting));
-				FileStream fs = new FileStream(path, FileMode.Open);
-
-				this.generalSetting_ = (GeneralSetting)serializer.Deserialize(fs);
-				fs.Close();
+				using(FileStream fs = new FileStream(path, FileMode.Open)) {
+					this.generalSetting_ = (GeneralSetting)serializer.Deserialize(fs);
+				}
 
 				// Manual is needed for the saved Location to be used instead of the default
 				// placement.
@@ -214,6 +218,9 @@ namespace MailMiner
 				textBox1.Font = fnt;
 			}
 			catch(FileNotFoundException){
+			}
+			// A damaged settings file, or one of another format, is ignored and the defaults are kept.
+			catch(InvalidOperationException){
 			}
 		}
 		private void this_Load(object sender, System.EventArgs e) 
@@ -302,10 +309,10 @@ namespace MailMiner
 				generalSetting_.treeWidth = tabControl_.Width;
 				generalSetting_.tableHeight = dataGrid_.Height;
 
-				// Bounds are saved only in the normal state, so closing while maximized keeps the
-				// last normal position and size.
+				// Bounds are saved only in the normal state, so closing while maximized or minimized
+				// keeps the last normal position and size.
 				generalSetting_.maximized = (WindowState == FormWindowState.Maximized);
-				if(!generalSetting_.maximized){
+				if(WindowState == FormWindowState.Normal){
 					generalSetting_.top = Location.Y;
 					generalSetting_.bottom = Height;
 					generalSetting_.right = Width;
@@ -581,6 +588,11 @@ namespace MailMiner
 		/// <param name="e"></param>
 		public void dataGrid1_DoubleClick(Object sender, EventArgs e) 
 		{
+			// With no rows shown there is no mail to open.
+			DataView view = dataGrid_.DataSource as DataView;
+			if(view == null || view.Count == 0){
+				return;
+			}
 			// OpenSubKey returns null when the key is absent for the current user.
 			Microsoft.Win32.RegistryKey reg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Hidemaruo\TuruKame\Config");
 			if(reg == null){

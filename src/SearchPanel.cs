@@ -204,8 +204,8 @@ namespace MailMiner
 
 			foreach(string query in queries)
 			{
-				// A term of just "-" reaches strQuery[0] below only on the exclusion pass, where
-				// Substring(1) yields an empty string and indexing it throws.
+				// A term of just "-" is left to the exclusion pass, where Substring(1) yields an
+				// empty string that, like -"", matches every mail.
 				if(query.StartsWith("-"))
 				{
 					continue;
@@ -216,7 +216,7 @@ namespace MailMiner
 				// everything.
 				if (strQuery[0] == '\"' && strQuery[strQuery.Length-1] == '\"')
 				{
-					strQuery = strQuery.Substring(1,strQuery.Length-2);
+					strQuery = strQuery.Substring(1,Math.Max(strQuery.Length-2,0));
 				}
 				// The first positive term seeds the list; later terms keep only IDs present in
 				// both, giving AND semantics. If every term is negative, list stays null.
@@ -246,9 +246,9 @@ namespace MailMiner
 					if(query.StartsWith("-"))
 					{
 						string strQuery = query.Substring(1);
-						if (strQuery[0] == '\"' && strQuery[strQuery.Length-1] == '\"')
+						if (strQuery.Length > 0 && strQuery[0] == '\"' && strQuery[strQuery.Length-1] == '\"')
 						{
-							strQuery = strQuery.Substring(1,strQuery.Length-2);
+							strQuery = strQuery.Substring(1,Math.Max(strQuery.Length-2,0));
 						}
 						IList tlist = GetMails(strQuery,command);
 
@@ -262,6 +262,7 @@ namespace MailMiner
 					}
 				}
 			}
+			command.Dispose();
 			return list;
 		}
 
@@ -413,9 +414,8 @@ namespace MailMiner
 				string word = src2.Substring(0, start);
 
 				// An opening quote extends the word to the next space until it ends with a quote;
-				// an unclosed quote swallows the rest into the tail added below. A word of just
-				// "-" would read past its end.
-				if (word.Length > 0 && ((word[0] == '\"')||(word[0] == '-' && word[1] == '\"')))
+				// an unclosed quote swallows the rest into the tail added below.
+				if (word.Length > 0 && ((word[0] == '\"')||word.StartsWith("-\"")))
 				{
 					if(!word.EndsWith("\""))
 					{

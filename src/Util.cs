@@ -50,7 +50,7 @@ namespace MailMiner
 			// area.
 			int hi = Screen.GetBounds(form).Height;
 			int wi = Screen.GetBounds(form).Width;
-			form.Location = new Point( (wi-form.Width)/2, (hi-form.Height)/2 );
+			form.Location = new Point( Screen.GetBounds(form).X + (wi-form.Width)/2, Screen.GetBounds(form).Y + (hi-form.Height)/2 );
 		}
 
 		public static void OutputLog(string str)

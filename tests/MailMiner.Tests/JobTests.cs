@@ -42,6 +42,12 @@ namespace MailMiner.Tests
 				Env.Sorted(dirs));
 			Assert.Equal(9L, Env.Execute("SELECT COUNT(*) FROM MAILS"));
 			Assert.Equal(Dir("company/受信"), Env.Execute("SELECT FOLDER FROM MAILS WHERE SUBJECT = '新商品のお知らせ'"));
+
+			// A database that cannot be opened is reported, with no transaction to roll back.
+			string db = Path.Combine(Env.AppDir, Util.MDB_FILENAME);
+			File.Delete(db);
+			Directory.CreateDirectory(db);
+			Env.Answer(dialog => dialog.Close(), () => new DataImporter().ImportMailData(null, dirs));
 		}
 
 		[Fact]
@@ -71,6 +77,14 @@ namespace MailMiner.Tests
 				Assert.Equal(new[] { "data", "home", "受信", "送信済み", "趣味", "company", "受信", "送信済み", "ゴミ箱", "プロジェクト" }, Env.Nodes(panel));
 				Env.Node(panel, "company").Nodes[0].Checked = true;
 				Assert.Equal(Env.Sorted("Re: 会議資料の送付", "会議資料の送付", "新商品のお知らせ"), Env.Subjects(form));
+
+				// A mail folder directly under the data directory sits beside the providers.
+				Directory.CreateDirectory(Dir("inbox"));
+				File.WriteAllText(Dir("inbox/0001.txt"), "\f!m:0 p:00\r\nSubject: direct\r\n\r\nbody\r\n", Encoding.GetEncoding(932));
+				Env.Execute("INSERT INTO IMPORTFOLDER (FOLDER) VALUES ('" + Dir("inbox") + "')", false);
+				DataImporter.UpdateMailData();
+				Env.Tab<StatePanel>(form);
+				Assert.Equal(new[] { "home", "company", "inbox" }, Env.Get<TreeNode>(Env.Tab<FolderPanel>(form), "rootNode_").Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
 			}
 		}
 
@@ -101,6 +115,13 @@ namespace MailMiner.Tests
 				Assert.Equal(new[] { "山田 太郎 <yamada@example.co.jp>" }, Env.Nodes(panel));
 				Env.Node(panel, "山田 太郎 <yamada@example.co.jp>").Checked = true;
 				Assert.Equal(Env.Sorted("プロジェクト計画", "会議資料の送付"), Env.Subjects(form));
+
+				// Under AND with a folder whose mail came from "Yamada@...", that sender is listed.
+				FolderPanel folders = Env.Tab<FolderPanel>(form);
+				Env.Node(folders, "プロジェクト").Checked = true;
+				Env.Get<CheckBox>(folders, "andButton_").Checked = true;
+				Env.Tab<AddressFromPanel>(form);
+				Assert.Equal(new[] { "山田 太郎 <yamada@example.co.jp>" }, Env.Nodes(panel));
 			}
 		}
 
@@ -133,6 +154,13 @@ namespace MailMiner.Tests
 				Assert.Equal(new[] { "docx", "jpg", "pdf", "png", "xls" }, Env.Nodes(panel));
 				Env.Node(panel, "pdf").Checked = true;
 				Assert.Equal(Env.Sorted("Re: 会議資料の送付", "会議資料の送付"), Env.Subjects(form));
+
+				// When the extension query fails, the error is shown and the tree keeps its root.
+				Env.Tab<StatePanel>(form);
+				Env.Execute("ALTER TABLE ATTACH RENAME TO ATTACH_OLD", false);
+				Env.Answer(dialog => dialog.Close(), () => Env.Tab<AttachFilePanel>(form));
+				Assert.Empty(Env.Nodes(panel));
+				Assert.Same(Env.Get<TreeNode>(panel, "rootNode_"), Env.Get<TreeView>(panel, "treeView1").Nodes[0]);
 			}
 		}
 
@@ -225,8 +253,10 @@ namespace MailMiner.Tests
 			System.Diagnostics.Process.Start("chmod", "+x \"" + client + "\"").WaitForExit();
 			using (MainForm form = Env.Form())
 			{
-				Env.Node(Env.Tab<FolderPanel>(form), "company").Nodes[0].Checked = true;
 				DataGrid grid = Env.Get<DataGrid>(form, "dataGrid_");
+				// With no rows shown, a double-click opens nothing.
+				form.dataGrid1_DoubleClick(grid, EventArgs.Empty);
+				Env.Node(Env.Tab<FolderPanel>(form), "company").Nodes[0].Checked = true;
 				grid.CurrentCell = new DataGridCell(Env.Row(form, "新商品のお知らせ"), 1);
 				form.dataGrid1_DoubleClick(grid, EventArgs.Empty);
 				for (int i = 0; i < 100 && !File.Exists(args); i++)
@@ -293,6 +323,11 @@ namespace MailMiner.Tests
 				Assert.Equal("ADRFROMNAME", form.GeneralSetting.Sort);
 				Assert.Equal("会議", Env.Get<ComboBox>(Env.Tab<SearchPanel>(form), "comboBox1").Items[0]);
 			}
+
+			// A damaged settings file is ignored: the program starts with the default settings.
+			File.WriteAllText(Path.Combine(Env.AppDir, MainForm.INI_FILENAME), "<GeneralSetting><Sort>abc");
+			using (form = Env.Form())
+				Assert.Equal("MDATE", form.GeneralSetting.Sort);
 		}
 	}
 }

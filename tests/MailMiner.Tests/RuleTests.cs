@@ -42,13 +42,14 @@ namespace MailMiner.Tests
 		public void Parse_ReadsTagsAsFlagsAndHexColour()
 		{
 			Env.Reset();
-			ArrayList mails = FileParser.Parse(Write("\f!r:1 f:1 u:1 m:1 p:0A\r\nX-Priority: 1\r\n\r\nx\r\n\f!m:0 p:1F\r\nPriority: urgent\r\n\r\ny\r\n"));
+			ArrayList mails = FileParser.Parse(Write("\f!r:1 f:1 u:1 m:1 p:0A\r\nX-Priority: 1\r\n\r\nx\r\n\f!m:0 p:1F\r\nPriority: urgent\r\nSubject:\r\nMessage-ID:\r\n\r\ny\r\n"));
 			MailData received = (MailData)mails[0], sent = (MailData)mails[1];
 			Assert.True(received.received_ && received.replyed_ && received.forwarded_ && received.unread_ && received.marked_ && received.priority_);
 			Assert.Equal(10, received.color_);
 			Assert.False(sent.received_ || sent.unread_ || sent.marked_);
 			Assert.True(sent.priority_);
 			Assert.Equal(31, sent.color_);
+			Assert.Equal("", sent.subject_);
 		}
 
 		[Fact]
@@ -73,7 +74,7 @@ namespace MailMiner.Tests
 		public void Parse_LogsAMessageThatFailsToTheProgramsFolderAndKeepsTheOthers()
 		{
 			Env.Reset();
-			ArrayList mails = FileParser.Parse(Write("\f!m:0 p:00\r\nDate: 1 Foo 2020 10:00:00\r\n\r\nx\r\n\f!m:0 p:00\r\nSubject: ok\r\n\r\ny\r\n"));
+			ArrayList mails = FileParser.Parse(Write("\f!m:0 p:00\r\nDate: 32 Jan 2020 10:00:00\r\n\r\nx\r\n\f!m:0 p:00\r\nSubject: ok\r\n\r\ny\r\n"));
 			Assert.Null(mails[0]);
 			Assert.Equal("ok", ((MailData)mails[1]).subject_);
 			Assert.Contains("FileParser.ParseLines", File.ReadAllText(Path.Combine(Env.AppDir, "log.txt"), Sjis));
@@ -85,6 +86,8 @@ namespace MailMiner.Tests
 			Assert.Equal(new DateTime(2025, 11, 4, 14, 30, 0), DateTimeParser.Parse("Tue, 4 Nov 25 14:30:00 +0900"));
 			Assert.Equal(new DateTime(1999, 3, 5, 1, 2, 3), DateTimeParser.Parse("5 Mar 99 01:02:03"));
 			Assert.Equal(new DateTime(2002, 12, 31, 23, 59, 58), DateTimeParser.Parse("31 Dec 2002 23:59:58 +0900"));
+			// An unknown month name is logged; the date keeps the year and month 1.
+			Assert.Equal(new DateTime(2002, 1, 1), DateTimeParser.Parse("5 march 2002 10:20:30"));
 		}
 
 		[Fact]
@@ -104,6 +107,8 @@ namespace MailMiner.Tests
 				Assert.Empty(search("\"資料 添付\""));
 				Assert.Equal(new[] { "会議資料の送付" }, Env.Subjects(search("会議資料 -Re")));
 				Assert.Null(search("-Re"));
+				Assert.Equal(new[] { "会議資料の送付" }, Env.Subjects(search("\" 資料 添付")));
+				Assert.Empty(search("- 会議資料"));
 			}
 		}
 
@@ -138,13 +143,13 @@ namespace MailMiner.Tests
 		}
 
 		[Fact]
-		public void Update_AfterAnImportOfEmptyFoldersStoresNewMailFromId0()
+		public void Update_AfterAnImportOfEmptyFoldersStoresNewMailFromId0AndSkipsAFailedMessage()
 		{
 			Env.Reset();
 			string dir = Path.Combine(Env.Root, "empty");
 			Directory.CreateDirectory(dir);
 			Env.Execute("INSERT INTO IMPORTFOLDER (FOLDER) VALUES ('" + dir + "')");
-			File.WriteAllText(Path.Combine(dir, "0001.txt"), "\f!m:0 p:00\r\nSubject: first\r\n\r\nbody\r\n", Sjis);
+			File.WriteAllText(Path.Combine(dir, "0001.txt"), "\f!m:0 p:00\r\nDate: 32 Jan 2020 10:00:00\r\n\r\nx\r\n\f!m:0 p:00\r\nSubject: first\r\n\r\nbody\r\n", Sjis);
 			DataImporter.UpdateMailData();
 			Assert.Equal(0L, Env.Execute("SELECT MAILID FROM MAILS WHERE SUBJECT = 'first'"));
 		}
