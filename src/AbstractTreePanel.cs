@@ -26,10 +26,10 @@ namespace MailMiner
 			OnVisibleChanged(mainForm_, null);
 			// The handler is detached while checks are restored, so it does not run once per node;
 			// it is then called a single time afterwards.
-			treeView1.AfterCheck -= new System.Windows.Forms.TreeViewEventHandler(treeView1_AfterSelect);
+			treeView1.AfterCheck -= new System.Windows.Forms.TreeViewEventHandler(treeView1_AfterCheck);
 			CheckNodeIfSelected(rootNode_, nodeList);
-			treeView1.AfterCheck += new System.Windows.Forms.TreeViewEventHandler(treeView1_AfterSelect);
-			treeView1_AfterSelect(this, null);
+			treeView1.AfterCheck += new System.Windows.Forms.TreeViewEventHandler(treeView1_AfterCheck);
+			treeView1_AfterCheck(this, null);
 		}
 
 		/// <summary>
@@ -57,6 +57,6 @@ namespace MailMiner
 		}
 
 		protected abstract void OnVisibleChanged(object obj, EventArgs args);
-		protected abstract void treeView1_AfterSelect(object sender, TreeViewEventArgs e);
+		protected abstract void treeView1_AfterCheck(object sender, TreeViewEventArgs e);
 	}
 }

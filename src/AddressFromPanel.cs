@@ -41,7 +41,7 @@ namespace MailMiner
 			Controls.Add(panel);
 			Controls.Add(andButton_);
 			VisibleChanged += new EventHandler(OnVisibleChanged);
-			treeViewEventHandler = new TreeViewEventHandler(treeView1_AfterSelect);
+			treeViewEventHandler = new TreeViewEventHandler(treeView1_AfterCheck);
 			treeView1.AfterCheck += treeViewEventHandler;
 		}
 
@@ -286,7 +286,7 @@ namespace MailMiner
 			return returnMailId;
 		}
 
-		protected override void treeView1_AfterSelect(object sender, TreeViewEventArgs e)
+		protected override void treeView1_AfterCheck(object sender, TreeViewEventArgs e)
 		{
 			Cursor.Current = Cursors.WaitCursor;
 			mainForm_.RefreshTable();

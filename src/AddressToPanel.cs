@@ -49,7 +49,7 @@ namespace MailMiner
 
 			this.VisibleChanged += new EventHandler( this.OnVisibleChanged );
 
-			this.treeView1.AfterCheck += new TreeViewEventHandler( this.treeView1_AfterSelect );
+			this.treeView1.AfterCheck += new TreeViewEventHandler( this.treeView1_AfterCheck );
 		}
 
 		/// <summary>
@@ -269,18 +269,18 @@ namespace MailMiner
 
 			// Unhooks the check handler while the tree is rebuilt, so setting node checks during
 			// SetupTree does not trigger a table refresh for each node.
-			treeView1.AfterCheck -= new TreeViewEventHandler( this.treeView1_AfterSelect );
+			treeView1.AfterCheck -= new TreeViewEventHandler( this.treeView1_AfterCheck );
 
 			this.treeView1.BeginUpdate();
 			anManager_.SetupTree();
             this.treeView1.EndUpdate();
 
-			treeView1.AfterCheck += new TreeViewEventHandler( this.treeView1_AfterSelect );
+			treeView1.AfterCheck += new TreeViewEventHandler( this.treeView1_AfterCheck );
 
 			Cursor.Current = Cursors.Default;
 		}
 
-		protected override void treeView1_AfterSelect( object sender, TreeViewEventArgs e )
+		protected override void treeView1_AfterCheck( object sender, TreeViewEventArgs e )
 		{
 			Cursor.Current = Cursors.WaitCursor;
 

@@ -27,7 +27,7 @@ namespace MailMiner
 			this.Controls.Add( this.andButton_ );
 			this.VisibleChanged += new EventHandler( this.OnVisibleChanged );
 
-			this.treeView1.AfterCheck += new TreeViewEventHandler( this.treeView1_AfterSelect );
+			this.treeView1.AfterCheck += new TreeViewEventHandler( this.treeView1_AfterCheck );
 		}
 
 		protected override void OnVisibleChanged( object obj, EventArgs args )
@@ -122,7 +122,7 @@ namespace MailMiner
 			this.treeView1.EndUpdate();
 		}
 
-		protected override void treeView1_AfterSelect( object sender, TreeViewEventArgs e )
+		protected override void treeView1_AfterCheck( object sender, TreeViewEventArgs e )
 		{
 			Cursor.Current = Cursors.WaitCursor;
 

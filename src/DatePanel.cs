@@ -24,7 +24,7 @@ namespace MailMiner
 			Controls.Add(treeView1);
 			Controls.Add(andButton_);
 			VisibleChanged += new EventHandler(OnVisibleChanged);
-			treeView1.AfterCheck += new TreeViewEventHandler(treeView1_AfterSelect);
+			treeView1.AfterCheck += new TreeViewEventHandler(treeView1_AfterCheck);
 		}
 
 		/// <summary>
@@ -147,7 +147,7 @@ namespace MailMiner
 			}
 		}
 
-		protected override void treeView1_AfterSelect(object sender, TreeViewEventArgs e)
+		protected override void treeView1_AfterCheck(object sender, TreeViewEventArgs e)
 		{
 			Cursor.Current = Cursors.WaitCursor;
 
@@ -155,9 +155,9 @@ namespace MailMiner
 			{
 				// Checking any node cascades to its whole subtree without firing AfterCheck for
 				// each descendant.
-				treeView1.AfterCheck -= new TreeViewEventHandler(treeView1_AfterSelect);
+				treeView1.AfterCheck -= new TreeViewEventHandler(treeView1_AfterCheck);
 				SetChildChecked(e.Node, e.Node.Checked);
-				treeView1.AfterCheck += new TreeViewEventHandler(treeView1_AfterSelect);
+				treeView1.AfterCheck += new TreeViewEventHandler(treeView1_AfterCheck);
 			}
 
 			mainForm_.RefreshTable();

@@ -27,7 +27,7 @@ namespace MailMiner
 			Controls.Add(treeView1);
 			Controls.Add(andButton_);
 			VisibleChanged += new EventHandler(OnVisibleChanged);
-			treeView1.AfterCheck += new TreeViewEventHandler(treeView1_AfterSelect);
+			treeView1.AfterCheck += new TreeViewEventHandler(treeView1_AfterCheck);
 		}
 
 		/// <summary>
@@ -319,7 +319,7 @@ namespace MailMiner
 		///  ノードが選択された時に呼ばれます。
 		///  ここでは、一覧パネルの中身を更新します。
 		/// </summary>
-		protected override void treeView1_AfterSelect(object sender, TreeViewEventArgs e)
+		protected override void treeView1_AfterCheck(object sender, TreeViewEventArgs e)
 		{
 			Cursor.Current = Cursors.WaitCursor;
 
@@ -329,9 +329,9 @@ namespace MailMiner
 				{
 					// Detaches the handler while cascading the root's check to every node, so each
 					// child's AfterCheck does not refresh the table again.
-					treeView1.AfterCheck -= new TreeViewEventHandler(treeView1_AfterSelect);
+					treeView1.AfterCheck -= new TreeViewEventHandler(treeView1_AfterCheck);
 					CheckChildNode(rootNode_, rootNode_.Checked);
-					treeView1.AfterCheck += new TreeViewEventHandler(treeView1_AfterSelect);
+					treeView1.AfterCheck += new TreeViewEventHandler(treeView1_AfterCheck);
 				}
 			}
 

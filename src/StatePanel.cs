@@ -20,7 +20,7 @@ namespace MailMiner
 			Controls.Add(andButton_); 
 
 			this.VisibleChanged += new EventHandler(this.OnVisibleChanged);
-			this.treeView1.AfterCheck+= new TreeViewEventHandler(this.treeView1_AfterSelect); 
+			this.treeView1.AfterCheck+= new TreeViewEventHandler(this.treeView1_AfterCheck); 
 		}
 
 		/// <summary>
@@ -133,16 +133,16 @@ namespace MailMiner
 			}
 		}
 
-		protected override void treeView1_AfterSelect(object sender, TreeViewEventArgs e)
+		protected override void treeView1_AfterCheck(object sender, TreeViewEventArgs e)
 		{
 			Cursor.Current = Cursors.WaitCursor;
 			if(e != null && e.Node == rootNode_)
 			{
 				// The handler is detached while children are checked, since each Checked change
 				// would fire AfterCheck again and refresh the table once per node.
-				treeView1.AfterCheck -= new TreeViewEventHandler(this.treeView1_AfterSelect);
+				treeView1.AfterCheck -= new TreeViewEventHandler(this.treeView1_AfterCheck);
 				CheckChildNode(rootNode_,rootNode_.Checked);
-				treeView1.AfterCheck += new TreeViewEventHandler(this.treeView1_AfterSelect);
+				treeView1.AfterCheck += new TreeViewEventHandler(this.treeView1_AfterCheck);
 
 			}
 			mainForm_.RefreshTable();
