@@ -15,7 +15,7 @@ namespace MailMiner
 		private System.Windows.Forms.Label label1;
 		private System.Windows.Forms.Button btnAddDir;
 		private System.Windows.Forms.Button btnDelDir;
-		private System.Windows.Forms.Button button4;
+		private System.Windows.Forms.Button btnCancel;
 		private System.Windows.Forms.ListBox listBox1;
 
 		public FolderDialog()
@@ -54,7 +54,7 @@ namespace MailMiner
 		private void InitializeComponent()
 		{
 			this.listBox1 = new System.Windows.Forms.ListBox();
-			this.button4 = new System.Windows.Forms.Button();
+			this.btnCancel = new System.Windows.Forms.Button();
 			this.btnDelDir = new System.Windows.Forms.Button();
 			this.btnAddDir = new System.Windows.Forms.Button();
 			this.label1 = new System.Windows.Forms.Label();
@@ -70,14 +70,14 @@ namespace MailMiner
 			this.listBox1.Size = new System.Drawing.Size(360, 100);
 			this.listBox1.TabIndex = 1;
 			// 
-			// button4
+			// btnCancel
 			// 
-			this.button4.DialogResult = System.Windows.Forms.DialogResult.Cancel;
-			this.button4.FlatStyle = System.Windows.Forms.FlatStyle.System;
-			this.button4.Location = new System.Drawing.Point(296, 152);
-			this.button4.Name = "button4";
-			this.button4.TabIndex = 5;
-			this.button4.Text = "キャンセル";
+			this.btnCancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+			this.btnCancel.FlatStyle = System.Windows.Forms.FlatStyle.System;
+			this.btnCancel.Location = new System.Drawing.Point(296, 152);
+			this.btnCancel.Name = "btnCancel";
+			this.btnCancel.TabIndex = 5;
+			this.btnCancel.Text = "キャンセル";
 			// 
 			// btnDelDir
 			// 
@@ -95,7 +95,7 @@ namespace MailMiner
 			this.btnAddDir.Name = "btnAddDir";
 			this.btnAddDir.TabIndex = 2;
 			this.btnAddDir.Text = "追加...";
-			this.btnAddDir.Click += new System.EventHandler(this.Button1Click);
+			this.btnAddDir.Click += new System.EventHandler(this.btnAddDir_Click);
 			// 
 			// label1
 			// 
@@ -118,7 +118,7 @@ namespace MailMiner
 			// 
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 12);
 			this.ClientSize = new System.Drawing.Size(488, 190);
-			this.Controls.Add(this.button4);
+			this.Controls.Add(this.btnCancel);
 			this.Controls.Add(this.btnOK);
 			this.Controls.Add(this.btnDelDir);
 			this.Controls.Add(this.btnAddDir);
@@ -138,7 +138,7 @@ namespace MailMiner
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="e"></param>
-		private void Button1Click(object sender, System.EventArgs e)
+		private void btnAddDir_Click(object sender, System.EventArgs e)
 		{
 			FolderBrowserDialog dialog = new FolderBrowserDialog();
 			DialogResult result = dialog.ShowDialog();
