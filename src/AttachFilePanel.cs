@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Text;
 using System.Collections;
 using System.Data;
-using System.Data.SqlClient;
 using Finisar.SQLite;
 
 namespace MailMiner
@@ -114,7 +113,7 @@ namespace MailMiner
 			// If the query failed, exList is empty and the tree shows only its root.
 			foreach ( string str in exList )
 			{
-				this.addAddress( rootNode_, str );
+				this.AddExtension( rootNode_, str );
 			}
 
 			this.treeView1.Nodes.Add( rootNode_ );
@@ -133,17 +132,17 @@ namespace MailMiner
 		/// Adds the extension in lower case unless a child with that text already exists, merging
 		/// extensions that differ only in case.
 		/// </summary>
-		private void addAddress( TreeNode root, string dir )
+		private void AddExtension( TreeNode root, string extension )
 		{
 			foreach ( TreeNode node in root.Nodes )
 			{
-				if ( node.Text == dir.ToLower() )
+				if ( node.Text == extension.ToLower() )
 				{
 					return;
 				}
 			}
 
-			TreeNode tree = new TreeNode( dir.ToLower() );
+			TreeNode tree = new TreeNode( extension.ToLower() );
 			root.Nodes.Add( tree );
 		}
 
