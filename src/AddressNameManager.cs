@@ -58,9 +58,9 @@ namespace MailMiner
 			foreach(MailAddressCount info1 in data)
 			{
 				bool bJoin = false;
-				foreach(MailAddressCount itemBuilder in list)
+				foreach(MailAddressCount joined in list)
 				{
-					if(info1.Address == itemBuilder.Address)
+					if(info1.Address == joined.Address)
 					{
 						bJoin = true;
 						break;
@@ -76,33 +76,33 @@ namespace MailMiner
 							list2.Add(info2);
 						}
 					}
-					MailAddressCount info3 = new MailAddressCount();
-					foreach(MailAddressCount itemBuilder in list2)
+					MailAddressCount merged = new MailAddressCount();
+					foreach(MailAddressCount candidate in list2)
 					{
-						// info3.Count == 0 makes the first candidate always taken, so a name and
+						// merged.Count == 0 makes the first candidate always taken, so a name and
 						// address are set even when every count is zero.
-						if((info3.Name.Length == 0 && itemBuilder.Name.Length > 0) || info3.Count < itemBuilder.Count || info3.Count == 0)
+						if((merged.Name.Length == 0 && candidate.Name.Length > 0) || merged.Count < candidate.Count || merged.Count == 0)
 						{
-							info3.Address = itemBuilder.Address;
-							info3.Count = itemBuilder.Count;
-							info3.Name = itemBuilder.Name;
+							merged.Address = candidate.Address;
+							merged.Count = candidate.Count;
+							merged.Name = candidate.Name;
 						}
-						if(itemBuilder.Received)
+						if(candidate.Received)
 						{
-							info3.Received = true;
+							merged.Received = true;
 						}
-						if(itemBuilder.Sent)
+						if(candidate.Sent)
 						{
-							info3.Sent = true;
+							merged.Sent = true;
 						}
 					}
-					list.Add(info3);
+					list.Add(merged);
 				}
 			}
 
-			list.Sort(new myClass());
+			list.Sort(new NameComparer());
 
-			data_ = (MailAddressCount [])list.ToArray(new MailAddressCount().GetType());
+			data_ = (MailAddressCount [])list.ToArray(typeof(MailAddressCount));
 		}
 
 		/// <summary>
@@ -190,8 +190,7 @@ namespace MailMiner
 					list.Add(item.Address);
 				}
 			}
-			string [] strRet = (string [])list.ToArray("".GetType());
-			return strRet;
+			return (string [])list.ToArray(typeof(string));
 		}
 
 		private string narrowText_ = "";
@@ -207,7 +206,7 @@ namespace MailMiner
 		/// <summary>
 		/// System.Collections.IComparer.
 		/// </summary>
-		public class myClass : System.Collections.IComparer
+		public class NameComparer : System.Collections.IComparer
 		{
 			/// <summary>
 			/// Orders by display name only, ignoring case; entries with equal names keep no defined

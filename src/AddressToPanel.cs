@@ -259,7 +259,7 @@ namespace MailMiner
 			AddDataFrom( connection, "ADRCC", addressList );
 			AddDataFrom( connection, "ADRBCC", addressList );
 
-			anManager_.SetData( (MailAddressCount[])addressList.ToArray( (new MailAddressCount()).GetType() ) );
+			anManager_.SetData( (MailAddressCount[])addressList.ToArray( typeof(MailAddressCount) ) );
 		}
 
 		private void searchText_TextChanged(object sender, System.EventArgs e)
