@@ -391,7 +391,7 @@ namespace MailMiner
 			for(int i = 0; i < conditions.Count; i++)
 			{
 				IDbDataParameter param = new SQLiteParameter("@FOLDER"+i, DbType.String);
-				param.Value = (string)conditions[i];
+				param.Value = conditions[i];
 				cmd.Parameters.Add(param);
 			}
 			
@@ -529,7 +529,7 @@ namespace MailMiner
 
 		private class MyTreeNode : TreeNode
 		{
-			private string OriginalPath_;
+			private string originalPath_;
 
 			public MyTreeNode(string text, string originalPath) : base(text)
 			{
@@ -538,8 +538,8 @@ namespace MailMiner
 
 			public string OriginalPath
 			{
-				get { return OriginalPath_; }
-				set { OriginalPath_ = value; }
+				get { return originalPath_; }
+				set { originalPath_ = value; }
 			}
 
 		}

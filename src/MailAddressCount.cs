@@ -13,11 +13,11 @@ namespace MailMiner
 		{
 			get
 			{
-				return Address_;
+				return address_;
 			}
 			set
 			{
-				Address_ = value;
+				address_ = value;
 			}
 		}
 
@@ -28,11 +28,11 @@ namespace MailMiner
 		{
 			get
 			{
-				return Name_;
+				return name_;
 			}
 			set
 			{
-				Name_ = value;
+				name_ = value;
 			}
 		}
 		/// <summary>
@@ -42,11 +42,11 @@ namespace MailMiner
 		{
 			get
 			{
-				return Count_;
+				return count_;
 			}
 			set
 			{
-				Count_ = value;
+				count_ = value;
 			}
 		}
 		/// <summary>
@@ -81,15 +81,15 @@ namespace MailMiner
 		/// <summary>
 		/// メールレス
 		/// </summary>
-		private string Address_ = "";
+		private string address_ = "";
 		/// <summary>
 		/// 名前
 		/// </summary>
-		private string Name_ = "";
+		private string name_ = "";
 		/// <summary>
 		/// 件数
 		/// </summary>
-		private long Count_ = 0;
+		private long count_ = 0;
 		/// <summary>
 		/// 受信
 		/// </summary>
