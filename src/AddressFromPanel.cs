@@ -269,7 +269,7 @@ namespace MailMiner
 			for(int i = 0; i < addresses.Length; i++)
 			{
 				IDbDataParameter param = new SQLiteParameter("@ADRFROM"+i, DbType.String);
-				param.Value = (string)addresses[i];
+				param.Value = addresses[i];
 				cmd.Parameters.Add(param);
 			}
 			
