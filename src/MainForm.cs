@@ -15,9 +15,6 @@ namespace MailMiner
 	/// </summary>
 	public class MainForm : System.Windows.Forms.Form
 	{
-		/// <summary>
-		/// LoadIniData spells out this same file name separately, so the two must stay the same.
-		/// </summary>
 		public const string INI_FILENAME = "properties.xml";
 
 		private System.Windows.Forms.MainMenu mainMenu = new System.Windows.Forms.MainMenu();
@@ -190,7 +187,7 @@ namespace MailMiner
 			try
 			{
 				string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)
-					+ Util.APP_HOME + "properties.xml";
+					+ Util.APP_HOME + INI_FILENAME;
 				if(!File.Exists(path)) {
 					return;
 				}
@@ -214,7 +211,7 @@ namespace MailMiner
 				}
 				tabControl_.Width = generalSetting_.treeWidth;
 				dataGrid_.Height = generalSetting_.tableHeight;
-				Font fnt = new Font(generalSetting_.FontFamily, (float)generalSetting_.Fontemsize, generalSetting_.myFontStyle);
+				Font fnt = new Font(generalSetting_.FontFamily, generalSetting_.Fontemsize, generalSetting_.myFontStyle);
 				textBox1.Font = fnt;
 			}
 			catch(FileNotFoundException){
@@ -257,8 +254,7 @@ namespace MailMiner
 		private void ToolBar1_ButtonClick(object sender, ToolBarButtonClickEventArgs e)
 		{
 			// Only the selected panel is notified of the change.
-			Control c = tabControl_.TabPages[tabControl_.SelectedIndex];
-			AbstractTabbedPanel panel = (AbstractTabbedPanel)c;
+			AbstractTabbedPanel panel = (AbstractTabbedPanel)tabControl_.TabPages[tabControl_.SelectedIndex];
 			panel.OnMailTypeChanged();
 		}
 
@@ -408,8 +404,7 @@ namespace MailMiner
 
 			textBox1.Text = "";
 
-			Control c = tabControl_.TabPages[tabControl_.SelectedIndex];
-			AbstractTabbedPanel panel = (AbstractTabbedPanel)c;
+			AbstractTabbedPanel panel = (AbstractTabbedPanel)tabControl_.TabPages[tabControl_.SelectedIndex];
 			// Only the selected panel is checked for validity; AND panels are used as they are.
 			if(!panel.IsConditionValid()) {
 				return;
@@ -420,8 +415,7 @@ namespace MailMiner
 				conn.Open();
 				IList mailIDs = null;
 				for(int i = 0; i < tabControl_.TabCount; i++) {
-					Control subC = tabControl_.TabPages[i];
-					AbstractTabbedPanel subPanel = (AbstractTabbedPanel)subC;
+					AbstractTabbedPanel subPanel = (AbstractTabbedPanel)tabControl_.TabPages[i];
 					// The selected panel always takes part, and other panels only when marked AND.
 					if(subPanel.IsAnd() || i == tabControl_.SelectedIndex){
 						if(mailIDs == null){
@@ -506,10 +500,7 @@ namespace MailMiner
 			}
 
 			/*選択ができた場合にテーブルにフォーカスを当てる*/
-			{
-				DataGridCell cell2 = new DataGridCell(0,3);
-				dataGrid_.CurrentCell = cell2;
-			}
+			dataGrid_.CurrentCell = new DataGridCell(0,3);
 		}
 		public string GetMailTypeCondition() {
 			// When both buttons are pushed there is no restriction, so the result is an empty
@@ -618,8 +609,7 @@ namespace MailMiner
 			IList mailIDs = null;
 			for(int i = 0; i < tabControl_.TabCount; i++) {
 				if(i != tabControl_.SelectedIndex) {
-					Control c = tabControl_.TabPages[i];
-					AbstractTabbedPanel panel = (AbstractTabbedPanel)c;
+					AbstractTabbedPanel panel = (AbstractTabbedPanel)tabControl_.TabPages[i];
 					if(panel.IsAnd()){
 						IList mailIDs2 = panel.GetSelectedMailID(conn);
 						if(mailIDs == null){
