@@ -165,7 +165,7 @@ namespace MailMiner
 
 			// Copied before the Remove below, since removing the selected item can clear the combo
 			// box text.
-			string tmpText = String.Copy(comboBox1.Text);
+			string tmpText = comboBox1.Text;
 
 			if(comboBox1.Items.Contains(comboBox1.Text))
 			{
@@ -289,10 +289,10 @@ namespace MailMiner
 				IDataReader reader = command.ExecuteReader();
 				while(reader.Read())
 				{
-					long tmpv = (long)reader["MAILID"];
-					if(!list.Contains(tmpv))
+					long mailID = (long)reader["MAILID"];
+					if(!list.Contains(mailID))
 					{
-						list.Add(tmpv);
+						list.Add(mailID);
 					}
 				}
 				reader.Close();
@@ -309,10 +309,10 @@ namespace MailMiner
 				IDataReader reader = command.ExecuteReader();
 				while(reader.Read())
 				{
-					long tmpv = (long)reader["MAILID"];
-					if(!list.Contains(tmpv))
+					long mailID = (long)reader["MAILID"];
+					if(!list.Contains(mailID))
 					{
-						list.Add(tmpv);
+						list.Add(mailID);
 					}
 				}
 				reader.Close();
@@ -330,10 +330,10 @@ namespace MailMiner
 				IDataReader reader = command.ExecuteReader();
 				while(reader.Read())
 				{
-					long tmpv = (long)reader["MAILID"];
-					if(!list.Contains(tmpv))
+					long mailID = (long)reader["MAILID"];
+					if(!list.Contains(mailID))
 					{
-						list.Add(tmpv);
+						list.Add(mailID);
 					}
 				}
 				reader.Close();
@@ -347,10 +347,10 @@ namespace MailMiner
 				reader = command.ExecuteReader();
 				while(reader.Read())
 				{
-					long tmpv = (long)reader["MAILID"];
-					if(!list.Contains(tmpv))
+					long mailID = (long)reader["MAILID"];
+					if(!list.Contains(mailID))
 					{
-						list.Add(tmpv);
+						list.Add(mailID);
 					}
 				}
 				reader.Close();
@@ -364,10 +364,10 @@ namespace MailMiner
 				reader = command.ExecuteReader();
 				while(reader.Read())
 				{
-					long tmpv = (long)reader["MAILID"];
-					if(!list.Contains(tmpv))
+					long mailID = (long)reader["MAILID"];
+					if(!list.Contains(mailID))
 					{
-						list.Add(tmpv);
+						list.Add(mailID);
 					}
 				}
 				reader.Close();
@@ -385,10 +385,10 @@ namespace MailMiner
 				IDataReader reader = command.ExecuteReader();
 				while(reader.Read())
 				{
-					long tmpv = (long)reader["MAILID"];
-					if(!list.Contains(tmpv))
+					long mailID = (long)reader["MAILID"];
+					if(!list.Contains(mailID))
 					{
-						list.Add(tmpv);
+						list.Add(mailID);
 					}
 				}
 				reader.Close();

@@ -108,14 +108,14 @@ namespace MailMiner
 			}
 			command.CommandText = sb.ToString();
 
-			System.Data.IDataReader reader2 = command.ExecuteReader();
+			System.Data.IDataReader reader = command.ExecuteReader();
 			long count = 0;
 
-			while(reader2.Read())
+			while(reader.Read())
 			{
-				count = (long)reader2[0];
+				count = (long)reader[0];
 			}
-			reader2.Close();
+			reader.Close();
 
 			if(count > 0)
 			{
@@ -207,8 +207,8 @@ namespace MailMiner
 			System.Data.IDataReader reader = command.ExecuteReader();
 			while(reader.Read())
 			{
-				long tmpv = (long)reader["MAILID"];
-				list.Add(tmpv);
+				long mailID = (long)reader["MAILID"];
+				list.Add(mailID);
 			}
 			reader.Close();
 
