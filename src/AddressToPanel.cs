@@ -77,55 +77,55 @@ namespace MailMiner
 				"FROM MAILS, " + table + " " +
 				"WHERE MAILS.MAILID = " + table + ".MAILID AND MAILS.RECEIVED = 0 " +
 				"GROUP BY LOWER(" + table + ".ADR), " + table + ".ADRNAME";
-			DataSet m0dataset = new DataSet();
-			m0dataset.Tables.Clear();
-			adapter.Fill( m0dataset );
+			DataSet sentDataset = new DataSet();
+			sentDataset.Tables.Clear();
+			adapter.Fill( sentDataset );
 
 			cmd.CommandText = "SELECT LOWER(" + table + ".ADR), " + table + ".ADRNAME, COUNT(" + table + ".ADR) " +
 				"FROM MAILS, " + table + " " +
 				"WHERE MAILS.MAILID = " + table + ".MAILID AND MAILS.RECEIVED = 1 " +
 				"GROUP BY LOWER(" + table + ".ADR), " + table + ".ADRNAME";
-			DataSet m1dataset = new DataSet();
-			m1dataset.Tables.Clear();
-			adapter.Fill( m1dataset );
+			DataSet receivedDataset = new DataSet();
+			receivedDataset.Tables.Clear();
+			adapter.Fill( receivedDataset );
 
 			// The nested scans are quadratic in the number of pairs; a pair absent from one split
 			// keeps count 0 for it. For example, 3 sent plus 2 received gives count 5.
 			addressList.Capacity += dataset.Tables[0].Rows.Count;
 			foreach ( DataRow row in dataset.Tables[0].Rows )
 			{
-				DataRow mail0Row = null;
-				foreach ( DataRow row0 in m0dataset.Tables[0].Rows )
+				DataRow sentRow = null;
+				foreach ( DataRow row0 in sentDataset.Tables[0].Rows )
 				{
 					if ( row0[0].ToString() == row[0].ToString() && row0[1].ToString() == row[1].ToString() )
 					{
-						mail0Row = row0;
+						sentRow = row0;
 						break;
 					}
 				}
 
-				DataRow mail1Row = null;
-				foreach ( DataRow row1In in m1dataset.Tables[0].Rows )
+				DataRow receivedRow = null;
+				foreach ( DataRow row1 in receivedDataset.Tables[0].Rows )
 				{
-					if ( row1In[0].ToString() == row[0].ToString() &&
-						row1In[1].ToString() == row[1].ToString() )
+					if ( row1[0].ToString() == row[0].ToString() &&
+						row1[1].ToString() == row[1].ToString() )
 					{
-						mail1Row = row1In;
+						receivedRow = row1;
 						break;
 					}
 				}
 
 				long count = 0;
-				if ( mail0Row != null )
+				if ( sentRow != null )
 				{
 					// COUNT comes back as a 64-bit integer, hence the unboxing cast to long.
-					count += (long)mail0Row[2];
+					count += (long)sentRow[2];
 				}
-				if ( mail1Row != null )
+				if ( receivedRow != null )
 				{
-					count += (long)mail1Row[2];
+					count += (long)receivedRow[2];
 				}
-				MailAddressCount mac = new MailAddressCount( row[0].ToString(), row[1].ToString(), count, mail1Row != null, mail0Row != null );
+				MailAddressCount mac = new MailAddressCount( row[0].ToString(), row[1].ToString(), count, receivedRow != null, sentRow != null );
 				addressList.Add( mac );
 			}
 		}
