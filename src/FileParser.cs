@@ -104,12 +104,12 @@ namespace MailMiner
 				string fname = sourceFile.Substring(0,sourceFile.LastIndexOf(Path.DirectorySeparatorChar));
 				string title = "";
 				string body = "";
-				bool flag_secret =  false ;
-				bool flag_contacted =  false;
-				int flag_tanbun_kiso = 0 ;
-				bool flag_contacted_reply = false;  
-				bool flag_contacted_forward = false;  
-				bool flag_rechecked = false;
+				bool flag_unread =  false ;
+				bool flag_marked =  false;
+				int color = 0 ;
+				bool flag_replied = false;  
+				bool flag_forwarded = false;  
+				bool flag_received = false;
 				bool PriorityFlag = false;
 				String ref_str = "";
 				ArrayList colon_line_list = new ArrayList();
@@ -199,23 +199,23 @@ namespace MailMiner
 						PriorityFlag = true;
 					}
 					else if( str.StartsWith("\f!") ){			// タグの解析
-						// flag_rechecked is true only when the full "r:d f:d u:d" pattern appears.
-						// The secret flag is read from the u: digit.
+						// flag_received is true only when the full "r:d f:d u:d" pattern appears.
+						// The unread flag is read from the u: digit.
 						Regex regex = new Regex("r:([0-9]) f:([0-9]) u:([0-9])");
 						Match match = regex.Match( str );
-						flag_rechecked = match.Success;
+						flag_received = match.Success;
 						if( match.Success ){
-							flag_secret = match.Groups[3].Value == "1" ;
+							flag_unread = match.Groups[3].Value == "1" ;
 						}
-						flag_contacted			= ! ( str.IndexOf("m:1") == -1 );
-						flag_contacted_reply	= ! ( str.IndexOf("r:1") == -1 );
-						flag_contacted_forward	= ! ( str.IndexOf("f:1") == -1 );
+						flag_marked			= ! ( str.IndexOf("m:1") == -1 );
+						flag_replied	= ! ( str.IndexOf("r:1") == -1 );
+						flag_forwarded	= ! ( str.IndexOf("f:1") == -1 );
 
 						regex = new Regex("p:([0-9A-F][0-9A-F])");
 						match = regex.Match( str );
 						if( match.Success ){
 							// The two characters are hex digits.
-							flag_tanbun_kiso		= int.Parse( match.Groups[1].Value , System.Globalization.NumberStyles.HexNumber );
+							color		= int.Parse( match.Groups[1].Value , System.Globalization.NumberStyles.HexNumber );
 						}
 					}
 				}
@@ -235,7 +235,7 @@ namespace MailMiner
 						ref_str += str.Substring(1).Trim();
 					}
 				}
-				MailData md = new MailData( mid , irt , ref_str , frm , dmn , frmn , dt ,attach , fname , title , body , flag_secret , flag_contacted , flag_tanbun_kiso , flag_contacted_reply , flag_contacted_forward , PriorityFlag , sourceFile , offset , adrTo , adrToN , adrCc , adrCcN , adrBcc , adrBccN ,flag_rechecked);
+				MailData md = new MailData( mid , irt , ref_str , frm , dmn , frmn , dt ,attach , fname , title , body , flag_unread , flag_marked , color , flag_replied , flag_forwarded , PriorityFlag , sourceFile , offset , adrTo , adrToN , adrCc , adrCcN , adrBcc , adrBccN ,flag_received);
 				return md;
 			}catch( Exception ex ){
 				String str = filename_+" 解析中に、 \r\nFileParser.ParseLines で、次のエラーが発生しました。\r\n" ;
