@@ -302,7 +302,7 @@ namespace MailMiner
 			param = new Finisar.SQLite.SQLiteParameter("@SOURCEFILE", DbType.String);
 			param.Value = sourceFile;
 			delCommand.Parameters.Add(param);
-			int ct = delCommand.ExecuteNonQuery();
+			delCommand.ExecuteNonQuery();
 		}
 
 		private static void DeleteRecordWithMailID( IDbCommand delCommand , IList idList , String table ){
