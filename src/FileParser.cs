@@ -207,7 +207,7 @@ namespace MailMiner
 						if( match.Success ){
 							flag_unread = match.Groups[3].Value == "1" ;
 						}
-						flag_marked			= ! ( str.IndexOf("m:1") == -1 );
+						flag_marked		= ! ( str.IndexOf("m:1") == -1 );
 						flag_replied	= ! ( str.IndexOf("r:1") == -1 );
 						flag_forwarded	= ! ( str.IndexOf("f:1") == -1 );
 
