@@ -69,6 +69,9 @@ namespace MailMiner
 			dataGrid_.Dock = DockStyle.Top;
 			dataGrid_.Height = 300;
 			dataGrid_.CaptionVisible = false;
+			// An empty list until RefreshTable binds the first view, so that the grid can take and
+			// lose the focus before any list is shown. It is not a DataView, so the saved sort stays.
+			dataGrid_.DataSource = new object[0];
 
 			textBox1.Dock = DockStyle.Fill;
 			textBox1.Multiline = true;

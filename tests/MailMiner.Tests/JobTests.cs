@@ -230,8 +230,11 @@ namespace MailMiner.Tests
 			Env.Import();
 			using (MainForm form = Env.Form())
 			{
-				Env.Node(Env.Tab<FolderPanel>(form), "company").Nodes[0].Checked = true;
 				DataGrid grid = Env.Get<DataGrid>(form, "dataGrid_");
+				// The empty grid, before any list is shown, takes and loses the focus.
+				form.ActiveControl = grid;
+				form.ActiveControl = Env.Get<TreeView>(Env.Tab<FolderPanel>(form), "treeView1");
+				Env.Node(Env.Tab<FolderPanel>(form), "company").Nodes[0].Checked = true;
 				DataGridColumnStyle[] columns = grid.TableStyles["Table"].GridColumnStyles.Cast<DataGridColumnStyle>().Where(c => c.Width > 0).ToArray();
 				Assert.Equal(new[] { "件名", "送信者", "送受信日時" }, columns.Select(c => c.HeaderText));
 				((DataView)grid.DataSource).Sort = "SUBJECT DESC";
